@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Windows.Forms;
-using OBRAZO;
+using NorleRio;
 using Devart.Data.MySql;
 
 namespace NorleRio.MySql
@@ -403,7 +403,7 @@ namespace NorleRio.MySql
 			DataTable table = this.dbConnection.GetSchema("Tables", rest);
 			if ((table.Rows.Count > 0) && (!Convert.IsDBNull(table.Rows[0][1])))
 			{
-				result = OBRAZO.myConvert.ToString(table.Rows[0][1]);
+				result = myConvert.ToString(table.Rows[0][1]);
 			}
 			return result;
 
