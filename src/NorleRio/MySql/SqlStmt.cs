@@ -49,10 +49,8 @@ namespace NorleRio.MySql
 					throw new Exception("Not Connected to DataSource!");
 				}
 				cmd.CommandText = selectStr;
-				if (fParent.InTransaction())
-				{
-					cmd.Transaction = fParent.GetTransaction();
-				}
+				// Runs inside the connection's transaction, or in none once it has ended.
+				cmd.Transaction = fParent.GetTransaction();
 				cmd.CommandTimeout = 120;
 				RowsAffected = 0;
 				if (select)
