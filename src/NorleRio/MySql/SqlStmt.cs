@@ -13,7 +13,7 @@ namespace NorleRio.MySql
 		private MySqlCommand cmd = null;
 		private MySqlDataReader rdr = null;
 		private SqlConn fParent;
-		public int RowsAffected = 0;
+		private int RowsAffected = 0;
 		public string LastError = string.Empty;
 		private List<string> frdrFields = new List<string>();
 
