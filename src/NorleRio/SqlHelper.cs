@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Text;
 
 namespace NorleRio
 {
@@ -13,13 +12,14 @@ namespace NorleRio
     {
         public enum dbType { DBF }
 
-        private dbType fType;
         private List<string> fFields = new List<string>();
         private List<object> fValues = new List<object>();
 
+        /// <summary>
+        /// DBF is the only dialect there is, so the type chooses nothing yet.
+        /// </summary>
         public SqlHelper(dbType type)
         {
-            fType = type;
         }
 
         public void Add(string field, object value)
@@ -50,16 +50,11 @@ namespace NorleRio
         /// </summary>
         public string BuildCmd(string table, bool insert)
         {
-            StringBuilder values = new StringBuilder();
-            foreach (object value in fValues)
-            {
-                if (values.Length > 0) { values.Append(","); }
-                values.Append(Literal(value));
-            }
-            return "INSERT INTO " + table + " (" + string.Join(",", fFields.ToArray()) + ") VALUES (" + values.ToString() + ")";
+            string values = string.Join(",", fValues.ConvertAll<string>(Literal).ToArray());
+            return "INSERT INTO " + table + " (" + string.Join(",", fFields.ToArray()) + ") VALUES (" + values + ")";
         }
 
-        private string Literal(object value)
+        private static string Literal(object value)
         {
             // DBF literals: strings in single quotes with quotes doubled, logicals .T./.F.
             if ((value == null) || (value is DBNull))
