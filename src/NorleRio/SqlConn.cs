@@ -77,8 +77,8 @@ namespace NorleRio
         }
 
         /// <summary>
-        /// Ending a transaction always commits it; this class never rolls back. The reference is
-        /// dropped even when Commit throws, so a failed commit is only visible in the log.
+        /// Ending a transaction commits it. When Commit throws, the error goes to LastError and the
+        /// log, and the transaction is rolled back, so the connection can start a new one.
         /// </summary>
         public void EndTransaction()
         {
@@ -91,10 +91,19 @@ namespace NorleRio
                 }
                 catch (Exception e)
                 {
+                    LastError = e.Message;
                     if (Mess != null)
                     {
                         Mess.Flush("EndTransaction: " + e.Message);
                     }
+                    try
+                    {
+                        trans.Rollback();
+                    }
+                    catch
+                    {
+                    }
+                    trans.Dispose();
                 }
                 trans = null;
             }
@@ -469,7 +478,8 @@ namespace NorleRio
 
         /// <summary>
         /// all ignores owner, fetches unrestricted, and prefixes each name with the value of the
-        /// rname column, as in "dbo.Orders". Any error yields the names gathered so far.
+        /// rname column, as in "dbo.Orders". Any error yields the names gathered so far, and goes
+        /// to LastError and the log.
         /// </summary>
         public string[] GetTableNames(bool view, string owner, bool all)
         {
@@ -520,8 +530,13 @@ namespace NorleRio
                 }
                 tempTable = null;
             }
-            catch
+            catch (Exception e)
             {
+                LastError = e.Message;
+                if (Mess != null)
+                {
+                    Mess.Flush("GetTableNames: " + e.Message);
+                }
             }
             return tables.ToArray();
         }

@@ -94,7 +94,7 @@ namespace NorleRio
                 }
 
                 // OLE DB binds '?' markers by position. Names are taken from the SQL text in order
-                // of appearance, and each is recased to the caller's key so that the
+                // of appearance, and each occurrence is recased to the caller's key so that the
                 // case-sensitive Hashtable lookup below finds it.
                 if (SQLParams.Count > 0)
                 {
@@ -108,9 +108,10 @@ namespace NorleRio
                     {
                         keyNam = (string)key.Key;
                         ix = HashKeys.IndexOf(keyNam.ToLower());
-                        if (ix >= 0)
+                        while (ix >= 0)
                         {
                             HashKeys[ix] = (string)key.Key;
+                            ix = HashKeys.IndexOf(keyNam.ToLower(), ix + 1);
                         }
                     }
                 }
@@ -131,7 +132,7 @@ namespace NorleRio
                     if (fParent.InTransaction()) { cmd.Transaction = fParent.GetTransaction(); }
                     if (SQLParams.Count > 0)
                     {
-                        for (int index = 0; (index < SQLParams.Count) && (index < HashKeys.Count); index++)
+                        for (int index = 0; index < HashKeys.Count; index++)
                         {
                             cmd.Parameters.AddWithValue((string)HashKeys[index], SQLParams[(string)HashKeys[index]]);
                         }

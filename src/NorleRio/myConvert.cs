@@ -113,6 +113,8 @@ namespace NorleRio
         }
         else if (o is DateTime)
           return (double)(((DateTime)o).Ticks / 10000);
+        else if (o == null)
+          return def;
         else
           return Convert.ToDouble(o);
       }
@@ -152,6 +154,8 @@ namespace NorleRio
         }
         else if (o is DateTime)
           return (int)(((DateTime)o).Ticks / 600000000);
+        else if (o == null)
+          return def;
         else if (o is double)
         {
           d = (double)o;

@@ -105,6 +105,7 @@ namespace Devart.Data.MySql
 		}
 
 		public void Commit() { trans.Commit(); }
+		public void Rollback() { trans.Rollback(); }
 		public void Dispose() { trans.Dispose(); }
 	}
 

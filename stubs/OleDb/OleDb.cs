@@ -86,6 +86,7 @@ namespace System.Data.OleDb
         }
 
         public void Commit() { trans.Commit(); }
+        public void Rollback() { trans.Rollback(); }
         public void Dispose() { trans.Dispose(); }
     }
 

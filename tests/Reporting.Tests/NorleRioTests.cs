@@ -25,8 +25,9 @@ namespace Reporting.Tests
       conn.EndTransaction();
       Assert.False(conn.InTransaction());
 
-      stmt.Add("@ship", 150);
-      Assert.True(stmt.DoSQL("SELECT name, ship_to, ship_to * 1.5 AS half FROM customer WHERE ship_to > @ship"));
+      // A key used twice in the text binds at both places.
+      stmt.Add("@Ship", 150);
+      Assert.True(stmt.DoSQL("SELECT name, ship_to, ship_to * 1.5 AS half FROM customer WHERE ship_to > @ship AND ship_to < @SHIP + 100"));
       Assert.Equal("Best", stmt.fetch("NAME"));
       Assert.Equal(200, stmt.ifetch("ship_to"));
       Assert.Equal(300.0, stmt.dfetch("half"));
@@ -86,6 +87,16 @@ namespace Reporting.Tests
       Assert.Equal(new[] { "f_o_n", "machine", "act_ion", "pro_duct", "cas_es" }, conn.FieldList("reporting.action"));
       Assert.True(conn.FieldExist("effic", "M29"));
       Assert.False(conn.FieldExist("effic", "m30"));
+
+      // A commit that fails, here on a connection dropped by the server, is told in LastError.
+      conn.StartTransaction();
+      Assert.True(stmt.DoSQL("SELECT CONNECTION_ID() AS id"), stmt.LastError);
+      string kill = "KILL " + stmt.ifetch("id");
+      Assert.True(stmt.DoSQL("INSERT INTO action VALUES (44, 5, 99, 1001, 1)"), stmt.LastError);
+      MySql(kill);
+      conn.EndTransaction();
+      Assert.NotEqual(string.Empty, conn.LastError);
+      Assert.False(conn.InTransaction());
       conn.Close();
       Assert.False(conn.Connected());
     }
@@ -108,6 +119,8 @@ namespace Reporting.Tests
     {
       Assert.Equal(0, myConvert.ToInt32("12.5"));
       Assert.Equal(7, myConvert.ToInt32(DBNull.Value, 7));
+      Assert.Equal(7, myConvert.StrToIntDef(null, 7));
+      Assert.Equal(1.5, myConvert.StrToFloatDef(null, 1.5));
       Assert.Equal(int.MaxValue, myConvert.ToInt32(1e12));
       Assert.Equal(2, myConvert.ToInt32(2.5));
       Assert.False(myConvert.ToBoolean('T'));

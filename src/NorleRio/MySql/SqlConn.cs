@@ -63,10 +63,20 @@ namespace NorleRio.MySql
 				}
 				catch (Exception e)
 				{
+					LastError = e.Message;
 					if (Mess != null)
 					{
 						Mess.Flush("EndTransaction: " + e.Message);
 					}
+					// A failed commit is rolled back, so the connection can start a new transaction.
+					try
+					{
+						trans.Rollback();
+					}
+					catch
+					{
+					}
+					trans.Dispose();
 				}
 				// Cleared even when the commit fails, so InTransaction reports false afterwards.
 				trans = null;
@@ -390,8 +400,13 @@ namespace NorleRio.MySql
 				}
 				dAll = null;
 			}
-			catch 
+			catch (Exception e)
 			{
+				LastError = e.Message;
+				if (Mess != null)
+				{
+					Mess.Flush("GetTableNames: " + e.Message);
+				}
 			}
 			return al.ToArray();
 		}
