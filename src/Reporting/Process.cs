@@ -116,7 +116,8 @@ namespace Reporting
       if (FON != string.Empty)
         sql.AppendFormat(" where o.f_o_n={0}", myConvert.ToInt32(FON));
       // The leading loop below collects rows whose machine number is not positive and stops at the
-      // first positive one. The grouping loop only sums adjacent rows with the same product code.
+      // first positive one. The grouping loop only sums adjacent rows with the same product code
+      // and machine.
       sql.Append(" order by m.mach_no,o.seq,m.flv_int,m.bld_no,m.gri_nd,m.inn_er,m.prod_code,m.pack_wt");
       ok = stmt.DoSQL(sql.ToString());
       // get all the orders with no machine specification
@@ -174,7 +175,7 @@ namespace Reporting
           int cases = 0;
           int code = stmt.ifetch("prod_code");
           // ok is tested first because after the last row there is nothing to fetch.
-          while (ok && code == stmt.ifetch("prod_code"))
+          while (ok && code == stmt.ifetch("prod_code") && machine == stmt.ifetch("mach_no"))
           {
             int idx = -1;
             cd = cdata.Find(byShipTo(stmt.ifetch("ship_to")));
@@ -207,12 +208,13 @@ namespace Reporting
               Report.Rows.Add( new object[10] { "\u00A0", null, null, "MachNo " + machine.ToString(), null, null, null, null, null, null });
               mach = machine;
               htActual.Clear();
-              // Sums cases with act_ion 99 per product for this FON and machine. The group by
-              // gives one row per product, so Hashtable.Add cannot meet a duplicate key.
+              // Sums cases with act_ion 99 per product for this FON (every FON, as the orders,
+              // when none is given) and machine. The group by gives one row per product, so
+              // Hashtable.Add cannot meet a duplicate key.
               bool more = Mstmt.DoSQL(
                 string.Format(
-                  "SELECT sum(cas_es) as qty,pro_duct FROM action WHERE f_o_n={0} and machine={1} and act_ion=99 group by pro_duct",
-                  myConvert.ToInt32(FON),machine,row[2]
+                  "SELECT sum(cas_es) as qty,pro_duct FROM action WHERE {0}machine={1} and act_ion=99 group by pro_duct",
+                  (FON != string.Empty) ? "f_o_n=" + myConvert.ToInt32(FON) + " and " : string.Empty,machine,row[2]
                 )
               );
               while (more)
@@ -324,7 +326,7 @@ namespace Reporting
       
       try
       {
-        Excel.Workbook book = App.Workbooks.Add(unum);
+        Excel.Workbook book = null;
         try
         {
           book = App.Workbooks.Open(FileName, unum, unum, unum, unum, unum, unum, unum, unum, unum, unum, unum, unum);
@@ -363,8 +365,7 @@ namespace Reporting
             releaseObject(sheet);
           }
           App.ScreenUpdating = true;
-          book.Close(true,unum,unum);
-          App.Quit();
+          book.Close(false,unum,unum);
           // Only reached without an exception. Exceptions still pass out after the objects are
           // released.
           rc = true;
@@ -376,6 +377,7 @@ namespace Reporting
       }
       finally
       {
+        App.Quit();
         releaseObject(App);
       }
 

@@ -21,11 +21,6 @@ namespace Microsoft.Office.Interop.Excel
 
   public class Workbooks
   {
-    public Workbook Add(object template)
-    {
-      return new Workbook();
-    }
-
     public Workbook Open(string fileName, object updateLinks, object readOnly, object format, object password,
       object writeResPassword, object ignoreReadOnlyRecommended, object origin, object delimiter, object editable,
       object notify, object converter, object addToMru)

@@ -21,6 +21,8 @@ namespace Reporting.Tests
       Ots("INSERT INTO customer VALUES ('ACME',100); INSERT INTO customer VALUES ('Best',200)");
       Ots("INSERT INTO mspec (prod_code,prod_desc,pack_size,case_wgt,bld_no,mach_no) VALUES (1001,'Crackers','12x8oz',6.5,'B12',5)");
       Ots("INSERT INTO mspec (prod_code,prod_desc,pack_size,case_wgt,bld_no,mach_no) VALUES (2001,'Pretzels','6x16oz',7,'B3',32)");
+      // Also made on machine 5, where it comes last, next to its first row on machine 32.
+      Ots("INSERT INTO mspec (prod_code,prod_desc,pack_size,case_wgt,bld_no,mach_no) VALUES (2001,'Pretzels','6x16oz',7,'B3',5)");
       Ots("INSERT INTO orders (f_o_n,ship_to,seq,no_cases,order_no,prod_code) VALUES (42,100,1,40,'A100',1001)");
       Ots("INSERT INTO orders (f_o_n,ship_to,seq,no_cases,order_no,prod_code) VALUES (42,200,1,60,'A101',1001)");
       Ots("INSERT INTO orders (f_o_n,ship_to,seq,no_cases,order_no,prod_code) VALUES (42,999,1,120,'A103',2001)");
@@ -39,7 +41,10 @@ namespace Reporting.Tests
         "\u00B7|||ACME|||40|||",
         "\u00B7|||Best|||60|||",
         "",
-        "\u00B7|||Total Cases Scheduled||100||||",
+        "1|A103|2001|Pretzels|6x16oz|840|120|B3|0|0",
+        "\u00B7|||Unknown|||120|||",
+        "",
+        "\u00B7|||Total Cases Scheduled||220||||",
         "\u00B7|||Total Run Time||0:17||||",
         "\u00B7|||Total Cases Made||95||||",
         "\u00A0|||MachNo 32||||||",
