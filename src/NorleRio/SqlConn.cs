@@ -515,7 +515,6 @@ namespace NorleRio
                         prefix = string.Empty;
                     }
 
-                    string field = "TABLE_NAME";
                     bool add = true;
                     // The Tables collection can include views, so rows whose TABLE_TYPE is view
                     // are dropped unless views were asked for.
@@ -525,7 +524,7 @@ namespace NorleRio
                     }
                     if (add)
                     {
-                        tables.Add(prefix + mdr.sfetch(field));
+                        tables.Add(prefix + mdr.sfetch("TABLE_NAME"));
                     }
                 }
                 tempTable = null;

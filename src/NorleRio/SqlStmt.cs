@@ -110,7 +110,7 @@ namespace NorleRio
                         ix = HashKeys.IndexOf(keyNam.ToLower());
                         while (ix >= 0)
                         {
-                            HashKeys[ix] = (string)key.Key;
+                            HashKeys[ix] = keyNam;
                             ix = HashKeys.IndexOf(keyNam.ToLower(), ix + 1);
                         }
                     }
@@ -205,24 +205,24 @@ namespace NorleRio
         /// </summary>
         public bool dbSkip()
         {
-            bool stop;
+            bool more;
             if (rdr != null)
             {
                 try
                 {
                     // Fetch next record from database
-                    stop = rdr.Read();
+                    more = rdr.Read();
                 }
                 catch
                 {
-                    stop = false;
+                    more = false;
                 }
             }
             else
             {
                 return false;
             }
-            return stop;
+            return more;
         }
 
         private Hashtable SQLParams = new Hashtable();
@@ -624,9 +624,9 @@ namespace NorleRio
                         atTpos = at + 1;
                         for (; atTpos < select.Length; atTpos++)
                         {
-                            if ((((select[atTpos] < 65) && ((select[atTpos] < 48) || (select[atTpos] > 57))) ||
-                                    (select[atTpos] > 122)) ||
-                                    ((select[atTpos] != '_') && (select[atTpos] > 90) && (select[atTpos] < 97))
+                            if ((((select[atTpos] < 'A') && ((select[atTpos] < '0') || (select[atTpos] > '9'))) ||
+                                    (select[atTpos] > 'z')) ||
+                                    ((select[atTpos] != '_') && (select[atTpos] > 'Z') && (select[atTpos] < 'a'))
                                     )
                             {
                                 break;

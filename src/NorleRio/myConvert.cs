@@ -112,7 +112,7 @@ namespace NorleRio
           return d;
         }
         else if (o is DateTime)
-          return (double)(((DateTime)o).Ticks / 10000);
+          return ((DateTime)o).Ticks / TimeSpan.TicksPerMillisecond;
         else if (o == null)
           return def;
         else
@@ -153,7 +153,7 @@ namespace NorleRio
           return i;
         }
         else if (o is DateTime)
-          return (int)(((DateTime)o).Ticks / 600000000);
+          return (int)(((DateTime)o).Ticks / TimeSpan.TicksPerMinute);
         else if (o == null)
           return def;
         else if (o is double)
@@ -162,9 +162,9 @@ namespace NorleRio
           // Out-of-range doubles are clamped instead of letting Convert.ToInt32 throw
           // OverflowException. In-range values are rounded to even, so 2.5 gives 2. NaN fails both
           // tests and ends in the catch as def.
-          if (d >= (double)int.MaxValue)
+          if (d >= int.MaxValue)
             return int.MaxValue;
-          else if (d <= (double)int.MinValue)
+          else if (d <= int.MinValue)
             return int.MinValue;
         }
         return Convert.ToInt32(o);

@@ -368,14 +368,14 @@ namespace NorleRio.MySql
 				string schema = string.Empty;
 				// schema receives the restriction name that owner replaced; with all set it is
 				// read as the column holding each row's prefix, e.g. "shop" + "." + "orders".
-				string[] oName = GetRestrictions(ref name, owner, ref schema);
-				if (all || (oName.Length == 0))
+				string[] restr = GetRestrictions(ref name, owner, ref schema);
+				if (all || (restr.Length == 0))
 				{
 					dAll = dbConnection.GetSchema(name);
 				}
 				else
 				{
-					dAll = dbConnection.GetSchema(name, oName);
+					dAll = dbConnection.GetSchema(name, restr);
 				}
 				myDataRow mdr = new myDataRow();
 				foreach (System.Data.DataRow d in dAll.Rows)
@@ -394,9 +394,7 @@ namespace NorleRio.MySql
 					{
 						prefix = string.Empty;
 					}
-					string objName ="TABLE_NAME";
-					objName = "NAME";
-					al.Add(prefix + mdr.sfetch(objName));
+					al.Add(prefix + mdr.sfetch("NAME"));
 				}
 				dAll = null;
 			}
