@@ -153,7 +153,7 @@ namespace Reporting
         // before it.
         int mach = -99;
         int tcases = 0;
-        TimeSpan ttime = TimeSpan.FromMinutes(0);
+        TimeSpan ttime = TimeSpan.Zero;
         int cmade = 0;
         while (ok)
         {
@@ -203,7 +203,7 @@ namespace Reporting
                 Report.Rows.Add(new object[10] { "\u00B7", null, null, "Total Cases Made"      , null, cmade, null, null, null, null });
               }
               tcases = 0;
-              ttime = TimeSpan.FromMinutes(0);
+              ttime = TimeSpan.Zero;
               cmade = 0;
               Report.Rows.Add( new object[10] { "\u00A0", null, null, "MachNo " + machine.ToString(), null, null, null, null, null, null });
               mach = machine;
@@ -214,7 +214,7 @@ namespace Reporting
               bool more = Mstmt.DoSQL(
                 string.Format(
                   "SELECT sum(cas_es) as qty,pro_duct FROM action WHERE {0}machine={1} and act_ion=99 group by pro_duct",
-                  (FON != string.Empty) ? "f_o_n=" + myConvert.ToInt32(FON) + " and " : string.Empty,machine,row[2]
+                  (FON != string.Empty) ? "f_o_n=" + myConvert.ToInt32(FON) + " and " : string.Empty,machine
                 )
               );
               while (more)
@@ -274,7 +274,7 @@ namespace Reporting
           }
         }
         // Writes totals for the last machine, which no machine change follows.
-        if (tcases > 0 || ttime > TimeSpan.FromMinutes(0) || cmade > 0)
+        if (tcases > 0 || ttime > TimeSpan.Zero || cmade > 0)
         {
           Report.Rows.Add(new object[10] { "\u00B7", null, null, "Total Cases Scheduled", null, tcases, null, null, null, null });
           Report.Rows.Add(new object[10] { "\u00B7", null, null, "Total Run Time", null, SpanToString(ttime), null, null, null, null });
@@ -320,7 +320,7 @@ namespace Reporting
     public static bool ImportToGrid(string FileName, ref DataTable dt)
     {
       // Missing.Value fills the optional interop parameters.
-      object unum = Missing.Value;
+      object missing = Missing.Value;
       bool rc = false;
       Excel.Application App = new Excel.ApplicationClass();
       
@@ -329,7 +329,7 @@ namespace Reporting
         Excel.Workbook book = null;
         try
         {
-          book = App.Workbooks.Open(FileName, unum, unum, unum, unum, unum, unum, unum, unum, unum, unum, unum, unum);
+          book = App.Workbooks.Open(FileName, missing, missing, missing, missing, missing, missing, missing, missing, missing, missing, missing, missing);
           App.ScreenUpdating = false;
 
           dt.Columns.Add("Product Code");
@@ -365,7 +365,7 @@ namespace Reporting
             releaseObject(sheet);
           }
           App.ScreenUpdating = true;
-          book.Close(false,unum,unum);
+          book.Close(false,missing,missing);
           // Only reached without an exception. Exceptions still pass out after the objects are
           // released.
           rc = true;
